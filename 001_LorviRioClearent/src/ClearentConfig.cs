@@ -14,6 +14,8 @@ namespace LorviRio.Clearent
         {
             get
             {
+                if (!string.IsNullOrWhiteSpace(GatewayUri))
+                    return GatewayUri;
                 // There is no trailing slash here and no leading slash on TransactionUri, so
                 // HttpClient resolves "rest/v2/" plus the endpoint beneath the host root.
                 if (SandboxMode)
@@ -22,6 +24,11 @@ namespace LorviRio.Clearent
                     return "https://gateway.clearent.net";
             }
         }
+
+        /// <summary>
+        /// When set, the gateway's address, used in place of the sandbox or production host.
+        /// </summary>
+        public string GatewayUri = "";
 
         /// <summary>
         /// Has the JSON content used in Content-Type and Accept header.

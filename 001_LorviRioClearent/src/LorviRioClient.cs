@@ -810,7 +810,7 @@ namespace LorviRio.Clearent
         {
             //Bring a form up on top of the current POS software so the user can swipe a card.
 
-            SwipeForm frm = new SwipeForm();
+            MsrForm frm = new MsrForm(this);
 
             frm.ShowDialog();
         }

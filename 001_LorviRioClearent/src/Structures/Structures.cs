@@ -1070,4 +1070,12 @@ namespace LorviRio.Clearent.Structures
             set;
         }
     }
+
+    /// <summary>
+    /// Billing or shipping address of a request or transaction.
+    /// </summary>
+    [ComVisible(false)]
+    public class Address
+    {
+    }
 }
