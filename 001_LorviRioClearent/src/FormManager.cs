@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace LorviRio
 {
     /// <summary>
-    /// Runs the client's windows on a message loop of their own: an STA thread whose loop lasts
-    /// while any form it shows is open, so a POS without a message loop can still show them.
+    /// Runs the client's windows on a message loop of their own: an STA thread whose loop runs
+    /// until its first form closes, so a POS without a message loop can still show them.
     /// </summary>
     public class FormManager
     {
@@ -16,9 +16,7 @@ namespace LorviRio
         public event MessageLoopExitEventHandler MessageLoopExit;
 
         private readonly object sync = new object();
-        private Control marshal;
-        private ApplicationContext context;
-        private int openForms;
+        private Form loopForm;
         private bool ended = true;
 
         public FormManager(Form form)
@@ -27,52 +25,34 @@ namespace LorviRio
         }
 
         /// <summary>
-        /// Shows the form on the loop; once the loop has ended, the form starts a new one.
+        /// Shows the form on the loop; once the loop's first form has closed, the form starts a new
+        /// loop.
         /// </summary>
         public void ShowForm(Form form)
         {
             lock (sync)
             {
-                openForms++;
                 if (!ended)
                 {
-                    marshal.BeginInvoke(new MethodInvoker(() => Show(form)));
+                    loopForm.BeginInvoke(new MethodInvoker(form.Show));
                     return;
                 }
                 ended = false;
+                loopForm = form;
             }
+            form.FormClosed += (s, e) => { lock (sync) ended = true; };
             var started = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {
-                marshal = new Control();
-                IntPtr handle = marshal.Handle;
-                context = new ApplicationContext();
-                Show(form);
+                IntPtr handle = form.Handle;
                 started.Set();
-                Application.Run(context);
-                marshal.Dispose();
+                Application.Run(form);
                 MessageLoopExit?.Invoke();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             started.WaitOne();
-        }
-
-        private void Show(Form form)
-        {
-            form.FormClosed += (s, e) =>
-            {
-                lock (sync)
-                {
-                    if (--openForms == 0)
-                    {
-                        ended = true;
-                        context.ExitThread();
-                    }
-                }
-            };
-            form.Show();
         }
     }
 }
