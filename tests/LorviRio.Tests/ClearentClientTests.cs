@@ -232,6 +232,41 @@ namespace LorviRio.Tests
         }
 
         [Fact]
+        public void SwipeWindowSendsTheTrackOrCancels()
+        {
+            var c = Client();
+            c.SetConfig(new JObject { ["ApiKey"] = "key", ["UseMSR"] = true, ["GatewayUri"] = "http://127.0.0.1:" + port }.ToString());
+            c.Headless = true;
+            c.PurchaseAmount = 5M;
+            Action<MsrForm> swipe = f =>
+            {
+                f.Swipe.Text = "%B5555555555554444^SMITH/ANN^2807101?";
+                Dialogs.Press(f.Swipe, System.Windows.Forms.Keys.Enter);
+            };
+            var answer = Dialogs.Answer(swipe);
+            c.Sale();
+            answer.Join();
+            Assert.True(c.Approved);
+            Assert.Equal("XXXXXXXXXXXX4444", c.MaskedCardNumber);
+            Assert.Equal("SWIPE", (string)JObject.Parse(c.ProcessorResponse)["payload"]["transaction"]["entry-method"]);
+
+            c = Client();
+            c.SetConfig(new JObject { ["ApiKey"] = "key", ["UseMSR"] = true, ["GatewayUri"] = "http://127.0.0.1:" + port }.ToString());
+            c.Headless = true;
+            answer = Dialogs.Answer(swipe);
+            string token = c.VaultAdd();
+            answer.Join();
+            Assert.True(c.Approved);
+            Assert.EndsWith("44440728", token);
+
+            var cancel = Dialogs.Answer<MsrForm>(f => f.CancelButton.PerformClick());
+            c.Auth();
+            cancel.Join();
+            Assert.Equal("999", c.ErrorCode);
+            Assert.Equal("Transaction cancelled by user.", c.ErrorMsg);
+        }
+
+        [Fact]
         public void MissingApiKeyIsRefused()
         {
             var c = Client(apiKey: "");

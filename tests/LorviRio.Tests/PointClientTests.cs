@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
 using LorviRio.Point;
 using Newtonsoft.Json.Linq;
 using StandIns;
@@ -38,25 +35,6 @@ namespace LorviRio.Tests
             config = c.OpenDevice(NewConfig());
             Assert.True(c.DeviceConnected);
             return c;
-        }
-
-        /// <summary>Clicks a button of the next window of type T, as the user would.</summary>
-        static Thread Answer<T>(Func<T, Button> button) where T : Form
-        {
-            var t = new Thread(() =>
-            {
-                for (int i = 0; i < 500; i++, Thread.Sleep(20))
-                {
-                    var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible);
-                    if (form != null)
-                    {
-                        form.Invoke(new MethodInvoker(() => button(form).PerformClick()));
-                        return;
-                    }
-                }
-            }) { IsBackground = true };
-            t.Start();
-            return t;
         }
 
         [Fact]
@@ -241,7 +219,7 @@ namespace LorviRio.Tests
             terminal.CancelAtNextPrompt = true;
             c.TransactionType = 1;
             c.PurchaseAmount = 6M;
-            var answer = Answer<PromptForManualEntry>(p => p.Yes);
+            var answer = Dialogs.Answer<PromptForManualEntry>(p => p.Yes.PerformClick());
             c.ProcessTransaction();
             answer.Join();
             Assert.True(c.Approved);
@@ -249,7 +227,7 @@ namespace LorviRio.Tests
 
             c.ManualEntryLevel = ManualEntryLevel.AlwaysPrompt;
             c.PromptForCard = false;
-            answer = Answer<PromptForEntryMethod>(p => p.Keyed);
+            answer = Dialogs.Answer<PromptForEntryMethod>(p => p.Keyed.PerformClick());
             c.ProcessTransaction();
             answer.Join();
             Assert.Equal("Keyed", c.CardEntryMethod);

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 
+// The clients' windows share Mono's one X connection; tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LorviRio.Tests
 {
     static class Ports
