@@ -59,6 +59,9 @@ namespace LorviRio.Tests
             Assert.Equal("-1", c.ResultCode);
             Assert.Equal("P_1", (string)JObject.Parse(config)["MacLabel"]);
             Assert.Equal(1, (int)JObject.Parse(config)["Counter"]);
+            Assert.True(c.DeviceVerify());
+            Assert.Equal("P_2", (string)JObject.Parse(c.DeviceRegister("4321"))["MacLabel"]);
+            Assert.True(c.DeviceVerify());
         }
 
         [Fact]
