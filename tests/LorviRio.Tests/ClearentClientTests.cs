@@ -23,10 +23,10 @@ namespace LorviRio.Tests
             gateway.Stop();
         }
 
-        LorviRioClient Client(string apiKey = "key", bool tipOnDevice = false)
+        LorviRioClient Client(string apiKey = "key", bool tipOnDevice = false, bool useMsr = false)
         {
             var c = new LorviRioClient { Headless = true };
-            c.SetConfig(new JObject { ["ApiKey"] = apiKey, ["GatewayUri"] = "http://127.0.0.1:" + port, ["TipOnDevice"] = tipOnDevice }.ToString());
+            c.SetConfig(new JObject { ["ApiKey"] = apiKey, ["GatewayUri"] = "http://127.0.0.1:" + port, ["TipOnDevice"] = tipOnDevice, ["UseMSR"] = useMsr }.ToString());
             return c;
         }
 
@@ -234,9 +234,7 @@ namespace LorviRio.Tests
         [Fact]
         public void SwipeWindowSendsTheTrackOrCancels()
         {
-            var c = Client();
-            c.SetConfig(new JObject { ["ApiKey"] = "key", ["UseMSR"] = true, ["GatewayUri"] = "http://127.0.0.1:" + port }.ToString());
-            c.Headless = true;
+            var c = Client(useMsr: true);
             c.PurchaseAmount = 5M;
             Action<MsrForm> swipe = f =>
             {
@@ -250,9 +248,7 @@ namespace LorviRio.Tests
             Assert.Equal("XXXXXXXXXXXX4444", c.MaskedCardNumber);
             Assert.Equal("SWIPE", (string)JObject.Parse(c.ProcessorResponse)["payload"]["transaction"]["entry-method"]);
 
-            c = Client();
-            c.SetConfig(new JObject { ["ApiKey"] = "key", ["UseMSR"] = true, ["GatewayUri"] = "http://127.0.0.1:" + port }.ToString());
-            c.Headless = true;
+            c = Client(useMsr: true);
             answer = Dialogs.Answer(swipe);
             string token = c.VaultAdd();
             answer.Join();
