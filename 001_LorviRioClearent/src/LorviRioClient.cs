@@ -449,6 +449,8 @@ namespace LorviRio.Clearent
             // The device path requests a token only. TransactionType stays "AUTH", while
             // hppTransactionType names the token-only request.
             endPoint = "terminal/transactions/token-only";
+            requiresTransactionPayload = false;
+            successfulTransactionResult = string.Empty;
             TransactionType = "AUTH";
             hppTransactionType = "CARD-TOKEN-ONLY";
             Tokenize = true;
@@ -496,6 +498,8 @@ namespace LorviRio.Clearent
         public string VaultDelete()
         {
             isDeviceRequest = true;
+            requiresTransactionPayload = false;
+            successfulTransactionResult = string.Empty;
 
             string token = string.Empty;
             if (String.IsNullOrWhiteSpace(this.CardToken))
@@ -543,6 +547,8 @@ namespace LorviRio.Clearent
         {
             endPoint = "batches/open";
             TransactionType = "BATCH_QUERY";
+            requiresTransactionPayload = false;
+            successfulTransactionResult = string.Empty;
             isDeviceRequest = false;
             requestBody = string.Empty;
             httpMethod = "GET";
@@ -560,6 +566,8 @@ namespace LorviRio.Clearent
         {
             endPoint = "batches/open";
             TransactionType = "BATCH_CLOSE";
+            requiresTransactionPayload = false;
+            successfulTransactionResult = string.Empty;
             isDeviceRequest = false;
             requestBody = string.Empty;
             // Same path as GetOpenBatch; only the PUT method makes this a close.
@@ -574,6 +582,8 @@ namespace LorviRio.Clearent
         {
             endPoint = "transactions";
             TransactionType = "";
+            requiresTransactionPayload = false;
+            successfulTransactionResult = string.Empty;
             isDeviceRequest = false;
             StringBuilder query = new StringBuilder("?");
             query.Append(string.Format("start-date={0}&", "06-01-18%2000:00"));
@@ -605,6 +615,8 @@ namespace LorviRio.Clearent
         {
             endPoint = "hpp/verify";
             TransactionType = "";
+            requiresTransactionPayload = false;
+            successfulTransactionResult = string.Empty;
             isDeviceRequest = false;
             requestBody = hppPayload;  // Raw JWT string
             httpMethod = "POST";

@@ -184,6 +184,21 @@ namespace LorviRio.Tests
         }
 
         [Fact]
+        public void OneClientJudgesEachCallByItsOwnRules()
+        {
+            var c = Client();
+            c.PurchaseAmount = 6M;
+            c.Sale();
+            Assert.True(c.Approved);
+            c.GetOpenBatch();
+            Assert.True(c.Approved);
+            string token = c.VaultAdd();
+            Assert.True(c.Approved);
+            Assert.Equal(c.CardToken, token);
+            Assert.EndsWith("11111230", token);
+        }
+
+        [Fact]
         public void SearchFiltersByItsDateRange()
         {
             var s = Client();
