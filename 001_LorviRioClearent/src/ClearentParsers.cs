@@ -100,12 +100,15 @@ namespace LorviRio.Clearent
                     {
                         try
                         {
-                            // With no transaction in the payload this throws, and the catch leaves
-                            // CardToken empty.
-                            string exp = r.Payload.Transaction.ExpDate;
+                            // With no transaction in the payload, as the MSR VaultAdd answers, the
+                            // expiry and card type are read from the swiped track data, as the
+                            // request sent them.
+                            Request sent = new Request();
+                            Transaction t = r.Payload.Transaction;
+                            string exp = t != null ? t.ExpDate : sent.ParseExpDate(c.EncryptedTrackData);
                             c.CardToken = l.Id + exp;
                             c.CardExp = exp;
-                            c.CardType = r.Payload.Transaction.CardType;
+                            c.CardType = t != null ? t.CardType : sent.GetCardType(c.EncryptedTrackData);
                         }
                         catch (System.Exception ex)
                         {

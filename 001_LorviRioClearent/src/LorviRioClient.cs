@@ -6,6 +6,7 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -389,7 +390,7 @@ namespace LorviRio.Clearent
 
             // The body is built by hand with a single tip field, so a GratuityAmount of 2.5 is
             // sent as "2.50". The transaction being adjusted is named only in the URL.
-            requestBody = string.Format("{{\"tip-amount\": \"{0}\"}}", this.GratuityAmount.ToString("0.00"));
+            requestBody = string.Format("{{\"tip-amount\": \"{0}\"}}", this.GratuityAmount.ToString("0.00", CultureInfo.InvariantCulture));
             httpMethod = "PUT";
 
             await RunTransactionAsync().ConfigureAwait(false);
@@ -585,9 +586,11 @@ namespace LorviRio.Clearent
             requiresTransactionPayload = false;
             successfulTransactionResult = string.Empty;
             isDeviceRequest = false;
+            // Looks for the invoice over the last month, up to the end of today.
             StringBuilder query = new StringBuilder("?");
-            query.Append(string.Format("start-date={0}&", "06-01-18%2000:00"));
-            query.Append(string.Format("end-date={0}&", "06-30-18%2023:59"));
+            query.Append(string.Format("start-date={0}&", DateTime.Today.AddMonths(-1).ToString("MM-dd-yy", CultureInfo.InvariantCulture) + "%2000:00"));
+            query.Append(string.Format("end-date={0}&", DateTime.Today.ToString("MM-dd-yy", CultureInfo.InvariantCulture) + "%2023:59"));
+            query.Append(string.Format("invoice={0}&", Uri.EscapeDataString(invoice ?? string.Empty)));
             query.Append("page-size=9999&level=merchant");
             endPoint = endPoint + query.ToString();
             requestBody = string.Empty;
@@ -710,8 +713,9 @@ namespace LorviRio.Clearent
             ShowForm(statusForm);
 
             // Cleared before the request so a failed call does not leave the previous
-            // transaction's response for the caller to read.
+            // transaction's response or result text for the caller to read.
             ProcessorResponse = string.Empty;
+            ResultText = string.Empty;
 
             string endpointUri = this.config.TransactionUri + endPoint;
 
@@ -801,20 +805,33 @@ namespace LorviRio.Clearent
 
             // HttpClient does not throw on error status codes, so a 4xx or 5xx body is parsed like
             // any other and ClearentParsers decides approval from its contents. Only the
-            // invalid-method and exception paths skip parsing.
-            if (submitted)
+            // invalid-method and exception paths skip parsing. A body that is not the gateway's
+            // result JSON, such as an empty one or an HTML error page, ends with ErrorCode 999.
+            try
             {
-                // Re-formats the JSON with indentation so the log and ProcessorResponse get a
-                // readable copy.
-                responseJson = JToken.Parse(responseJson).ToString();
-                logger.Info("<< Response: {0}", responseJson);
-                ProcessorResponse = responseJson;  //Return the string as is to the caller in case they want to do their own parsing.
+                if (submitted)
+                {
+                    // Re-formats the JSON with indentation so the log and ProcessorResponse get a
+                    // readable copy.
+                    responseJson = JToken.Parse(responseJson).ToString();
+                    logger.Info("<< Response: {0}", responseJson);
+                    ProcessorResponse = responseJson;  //Return the string as is to the caller in case they want to do their own parsing.
 
-                Result result = JsonConvert.DeserializeObject<Result>(responseJson);
+                    Result result = JsonConvert.DeserializeObject<Result>(responseJson);
 
-                ClearentParsers.ParseResult(this, result);
+                    ClearentParsers.ParseResult(this, result);
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex);
+                Approved = false;
+                ErrorCode = "999";
+                ErrorMsg = ex.Message;
             }
 
+            content.Dispose();
+            client.Dispose();
             CloseForm(statusForm);
         }
 

@@ -101,7 +101,9 @@ namespace StandIns
                         DateTime from, to;
                         if (!ReadDate(request.QueryString["start-date"], out from) || !ReadDate(request.QueryString["end-date"], out to))
                             return Fail(ref status, 400, "start-date and end-date must read MM-dd-yy HH:mm");
-                        var found = transactions.Values.Where(t => t.Created >= from && t.Created <= to.AddSeconds(59)).Select(t => t.Json);
+                        string invoice = request.QueryString["invoice"];
+                        var found = transactions.Values.Where(t => t.Created >= from && t.Created <= to.AddSeconds(59)
+                            && (string.IsNullOrEmpty(invoice) || (string)t.Json["invoice"] == invoice)).Select(t => t.Json);
                         return Ok(new JObject { ["transactions"] = new JObject { ["transaction"] = new JArray(found) } }, "transactions");
                     }
                 case "POST hpp/verify":

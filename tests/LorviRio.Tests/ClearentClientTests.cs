@@ -199,15 +199,19 @@ namespace LorviRio.Tests
         }
 
         [Fact]
-        public void SearchFiltersByItsDateRange()
+        public void SearchFindsTheInvoicesTransaction()
         {
             var s = Client();
             s.PurchaseAmount = 1M;
+            s.Receipt = "INV1";
+            s.Sale();
+            s.Receipt = "INV2";
             s.Sale();
             var c = Client();
             c.TransactionSearch("INV1");
             Assert.True(c.Approved);
-            Assert.Empty((JArray)JObject.Parse(c.ProcessorResponse)["payload"]["transactions"]["transaction"]);
+            var found = (JArray)JObject.Parse(c.ProcessorResponse)["payload"]["transactions"]["transaction"];
+            Assert.Equal("INV1", (string)Assert.Single(found)["invoice"]);
         }
 
         static string Jwt(string payload)
@@ -287,15 +291,44 @@ namespace LorviRio.Tests
             Assert.Equal("401", c.ErrorCode);
         }
 
-        [Fact]
-        public void UnreachableGatewayGivesError999()
+        class HtmlErrorPage : HttpStandIn
         {
-            var c = new LorviRioClient { Headless = true };
-            c.SetConfig("{\"ApiKey\":\"k\",\"GatewayUri\":\"http://127.0.0.1:" + Ports.Free() + "\"}");
+            public HtmlErrorPage(int port) : base(port) { }
+            protected override string ContentType { get { return "text/html"; } }
+            protected override string Handle(System.Net.HttpListenerRequest request, string body, ref int status)
+            {
+                status = 502;
+                return "<html><body>Bad Gateway</body></html>";
+            }
+        }
+
+        [Fact]
+        public void UnreachableGatewayOrAPageThatIsNotJsonGivesError999()
+        {
+            var c = Client();
             c.PurchaseAmount = 1M;
-            c.Sale();
+            Assert.Equal("Transaction approved", c.Sale());
+            c.SetConfig("{\"ApiKey\":\"k\",\"GatewayUri\":\"http://127.0.0.1:" + Ports.Free() + "\"}");
+            Assert.Equal("", c.Sale());
             Assert.False(c.Approved);
             Assert.Equal("999", c.ErrorCode);
+
+            int htmlPort = Ports.Free();
+            var page = new HtmlErrorPage(htmlPort);
+            page.Start();
+            try
+            {
+                c.SetConfig("{\"ApiKey\":\"k\",\"GatewayUri\":\"http://127.0.0.1:" + htmlPort + "\"}");
+                c.ErrorCode = "";
+                c.CardToken = "12345678901234561225";
+                Assert.Equal("", c.VaultDelete());
+                Assert.False(c.Approved);
+                Assert.Equal("999", c.ErrorCode);
+            }
+            finally
+            {
+                page.Stop();
+            }
         }
     }
 }

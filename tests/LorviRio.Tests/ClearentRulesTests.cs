@@ -47,14 +47,16 @@ namespace LorviRio.Tests
         }
 
         [Fact]
-        public void TokenFromLinksNeedsTheTransactionsExpiry()
+        public void TokenFromLinksTakesTheExpiryFromTheTransactionOrTheSwipe()
         {
             var c = new LorviRioClient();
             ClearentParsers.ParseResult(c, Parse("{\"code\":\"200\",\"links\":[{\"rel\":\"token\",\"id\":\"555\"}],\"payload\":{\"transaction\":{\"exp-date\":\"0130\",\"card-type\":\"VISA\"}}}"));
             Assert.Equal("5550130", c.CardToken);
             Assert.Equal("VISA", c.CardType);
+            c.EncryptedTrackData = "%B5555555555554444^DOE/JOHN^2807101?";
             ClearentParsers.ParseResult(c, Parse("{\"code\":\"200\",\"links\":[{\"rel\":\"token\",\"id\":\"555\"}],\"payload\":{}}"));
-            Assert.Equal("", c.CardToken);
+            Assert.Equal("5550728", c.CardToken);
+            Assert.Equal("MASTERCARD", c.CardType);
         }
 
         [Fact]
@@ -80,6 +82,30 @@ namespace LorviRio.Tests
             Assert.Equal("0728", r.ExpDate);
             Assert.Equal("MASTERCARD", r.CardType);
             Assert.Equal("MAGTEK", r.TrackFormat);
+
+            c.EncryptedTrackData = ";5555555555554444=2807101?";
+            r = new Request();
+            r.LoadValues(c);
+            Assert.Equal("", r.ExpDate);
+            Assert.Equal("invalid", r.CardType);
+        }
+
+        [Fact]
+        public void AmountsAreSentWithAPointWhateverTheCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var r = new Request();
+                r.LoadValues(new LorviRioClient { PurchaseAmount = 12.5M, GratuityAmount = 2M });
+                Assert.Equal("12.50", r.Amount);
+                Assert.Equal("2.00", r.TipAmount);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -90,7 +116,6 @@ namespace LorviRio.Tests
             Assert.Equal("AMERICAN EXPRESS", r.GetCardType("%B378282246310005^X^"));
             Assert.Equal("DISCOVER", r.GetCardType("%B6011111111111117^X^"));
             Assert.Equal("invalid", r.GetCardType("%B41111^X^"));
-            Assert.ThrowsAny<ArgumentException>(() => r.GetCardType("%B4111111111111111"));
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.ComponentModel;
+using System.Globalization;
 using Timer = System.Windows.Forms.Timer;
 
 namespace LorviRio.Clearent.Gui
@@ -163,6 +164,8 @@ namespace LorviRio.Clearent.Gui
 
             _timer = new Timer() { Interval = POLL_DELAY, Enabled = false };
             _timer.Tick += new EventHandler(_timer_Tick);
+            // Closing before the page reports completion must not leave the timer polling.
+            FormClosed += (s, e) => _timer.Dispose();
 
             _webBrowser = new WebBrowser() { Dock = DockStyle.Fill };
             Controls.Add(_webBrowser);
@@ -195,11 +198,13 @@ namespace LorviRio.Clearent.Gui
 
                 _webBrowser.Document.InvokeScript("launchPayment",
                     new string[]
-                        {lorviRioClient.config.HppKey, lorviRioClient.hppTransactionType, lorviRioClient.PurchaseAmount.ToString("0.00"), lorviRioClient.Receipt});
+                        {lorviRioClient.config.HppKey, lorviRioClient.hppTransactionType, lorviRioClient.PurchaseAmount.ToString("0.00", CultureInfo.InvariantCulture), lorviRioClient.Receipt});
 
             } catch(Exception ex) {
-                // Failures are only logged and the dialog stays open with Result still empty.
+                // The dialog closes with Result still empty, so the caller does not take it as
+                // completed.
                 logger.Error(ex);
+                DialogResult = DialogResult.Abort;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -282,13 +283,14 @@ namespace LorviRio.Clearent.Structures
 
             // A tip is sent only when it is above zero and is not collected on the device.
             // Otherwise TipAmount stays null and the "tip-amount" key is omitted. The "0.00"
-            // format rounds to two places, e.g. 5.005 becomes "5.01".
+            // format rounds to two places, e.g. 5.005 becomes "5.01", always with a '.' whatever
+            // the machine's culture.
             if (c.GratuityAmount > 0M && !c.config.TipOnDevice)
-                this.TipAmount = c.GratuityAmount.ToString("0.00");
+                this.TipAmount = c.GratuityAmount.ToString("0.00", CultureInfo.InvariantCulture);
             this.Type = c.TransactionType;            
             // The amount is always sent with two decimals, e.g. 12.5 becomes "12.50", even when it
             // is zero.
-            this.Amount = c.PurchaseAmount.ToString("0.00");
+            this.Amount = c.PurchaseAmount.ToString("0.00", CultureInfo.InvariantCulture);
             this.Id = c.ReferenceCardTranId;
             // "true" is sent as a string. When Tokenize is false the property stays null and is
             // omitted, not sent as "false".
@@ -318,15 +320,16 @@ namespace LorviRio.Clearent.Structures
 
         /// <summary>
         /// Reads the four characters after the last '^' and swaps their halves. For example
-        /// "...^2512..." gives "1225". Any exception, such as fewer than four characters after the
-        /// '^', returns an empty string. The empty ExpDate is then still serialized, because only
-        /// nulls are dropped.
+        /// "...^2512..." gives "1225". Track data with no '^', or any exception, such as fewer
+        /// than four characters after the '^', returns an empty string. The empty ExpDate is then
+        /// still serialized, because only nulls are dropped.
         /// </summary>
         internal string ParseExpDate(string trackData)
         {
             try
             {
-                // When there is no '^', LastIndexOf returns -1, so reading starts at index 0.
+                if (trackData.LastIndexOf('^') < 0)
+                    return string.Empty;
                 var e = trackData.Substring(trackData.LastIndexOf('^') + 1, 4);
                 return e.Substring(2, 2) + e.Substring(0, 2);
             }
@@ -338,12 +341,13 @@ namespace LorviRio.Clearent.Structures
 
         /// <summary>
         /// The number is taken from index 2 up to the first '^'. The first two characters are
-        /// skipped. Unlike ParseExpDate there is no catch here. A string with no '^', or one whose
-        /// first '^' is before index 2, makes Substring throw out of LoadValues.
+        /// skipped. A string with no '^', such as track-2-only data, or one whose first '^' is
+        /// before index 2, gives an empty number and so "invalid".
         /// </summary>
         internal string GetCardType(string trackData)
         {
-            var pan = trackData.Substring(2, trackData.IndexOf('^') - 2);
+            var caret = trackData.IndexOf('^');
+            var pan = caret < 2 ? string.Empty : trackData.Substring(2, caret - 2);
             // The patterns are built on every call. Each one is anchored with ^...$, so the whole
             // number must match, not just its prefix.
             var visaRegex = new System.Text.RegularExpressions.Regex("^4[0-9]{12}(?:[0-9]{3})?$");
