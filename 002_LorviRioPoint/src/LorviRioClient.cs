@@ -204,7 +204,9 @@ namespace LorviRio.Point
 
         public string OpenDevice(string configString)
         {
-            Config = Newtonsoft.Json.JsonConvert.DeserializeObject<LorviRio.Point.PointConfig>(configString);
+            // An empty configuration string, as on first setup, gives an empty config and so
+            // "No device address defined".
+            Config = Newtonsoft.Json.JsonConvert.DeserializeObject<LorviRio.Point.PointConfig>(configString) ?? new LorviRio.Point.PointConfig();
             _client = new PointClient(this);
             // determine if a new pairing is required?
             var registerRequired = false;
@@ -221,7 +223,7 @@ namespace LorviRio.Point
                     return configString;
                 }
                 // is the device address reachable?
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
                 // Parse the address to determine if valid 
                 var address = IPAddress.Parse(Config.Address);
                 // Send the ping and capture the Reply object.
@@ -311,11 +313,17 @@ namespace LorviRio.Point
                 // set the entry code and show pop-up for entry at device 
                 var entryCode = GenPin(4);
                 // The entry code is shown on screen while Register runs, so the user can key it in
-                // at the device. The window closes only after Register returns.
+                // at the device. The window closes once Register returns or throws.
                 RegisterForm r = new RegisterForm(entryCode);
                 this.ShowForm(r);
-                _client.Register(entryCode);
-                this.CloseForm(r);
+                try
+                {
+                    _client.Register(entryCode);
+                }
+                finally
+                {
+                    this.CloseForm(r);
+                }
             }
             // return the configuration string to calling program         
             return Newtonsoft.Json.JsonConvert.SerializeObject(Config);

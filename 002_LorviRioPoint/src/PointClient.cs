@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO;
@@ -50,9 +51,9 @@ namespace LorviRio.Point
 		{
 			this.transaction = transaction;
 			config = transaction.Config;
-			// Convert.FromBase64String throws FormatException on malformed text and
-			// ArgumentNullException on null.
-			macKey = Convert.FromBase64String(config.Mac);
+			// Convert.FromBase64String throws FormatException on malformed text; a config with no
+			// Mac yet, as before its first pairing, gives an empty key.
+			macKey = Convert.FromBase64String(config.Mac ?? string.Empty);
 		}
 
 		#region Security
@@ -345,10 +346,10 @@ namespace LorviRio.Point
 					xmlWriter.WriteElementString("COMMAND", "AUTH");
 					xmlWriter.WriteElementString("PAYMENT_TYPE", "CREDIT");
 					// The amount sent is purchase plus gratuity. For example, 12.50 and 2.00 send
-					// TRANS_AMOUNT "14.50" and TIP_AMOUNT "2.00". The "0.00" format uses the
-					// current culture's decimal separator.
-					xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00"));
-					xmlWriter.WriteElementString("TIP_AMOUNT", transaction.GratuityAmount.ToString("0.00"));
+					// TRANS_AMOUNT "14.50" and TIP_AMOUNT "2.00", with a '.' whatever the
+					// machine's culture.
+					xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00", CultureInfo.InvariantCulture));
+					xmlWriter.WriteElementString("TIP_AMOUNT", transaction.GratuityAmount.ToString("0.00", CultureInfo.InvariantCulture));
 
 					if(!string.IsNullOrWhiteSpace(transaction.CardToken)){
 						xmlWriter.WriteElementString("REF_TROUTD", transaction.CardToken);
@@ -421,11 +422,11 @@ namespace LorviRio.Point
 				xmlWriter.WriteElementString("COMMAND", "CAPTURE");
 				xmlWriter.WriteElementString("PAYMENT_TYPE", "CREDIT");
 				xmlWriter.WriteElementString("CTROUTD", transaction.CTroutD.ToString());
-				xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00"));
+				xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00", CultureInfo.InvariantCulture));
 
 				if (transaction.GratuityAmount != default(decimal))
 				{
-					xmlWriter.WriteElementString("TIP_AMOUNT", transaction.GratuityAmount.ToString("0.00"));
+					xmlWriter.WriteElementString("TIP_AMOUNT", transaction.GratuityAmount.ToString("0.00", CultureInfo.InvariantCulture));
 				}
 
 				xmlWriter.WriteElementString("COUNTER", counter);
@@ -482,8 +483,8 @@ namespace LorviRio.Point
 						xmlWriter.WriteElementString("REF_TROUTD", transaction.CardToken);
 					}
 
-					xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00"));
-					xmlWriter.WriteElementString("TIP_AMOUNT", transaction.GratuityAmount.ToString("0.00"));
+					xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00", CultureInfo.InvariantCulture));
+					xmlWriter.WriteElementString("TIP_AMOUNT", transaction.GratuityAmount.ToString("0.00", CultureInfo.InvariantCulture));
 					xmlWriter.WriteElementString("FORCE_FLAG", transaction.ForceDuplicates.ToString().ToUpper());
 					xmlWriter.WriteElementString("MANUAL_ENTRY", transaction.PromptForCard.ToString().ToUpper());
 
@@ -591,7 +592,7 @@ namespace LorviRio.Point
 					xmlWriter.WriteElementString("FUNCTION_TYPE", "PAYMENT");
 					xmlWriter.WriteElementString("COMMAND", "CREDIT");
 					xmlWriter.WriteElementString("PAYMENT_TYPE", transaction.PaymentType);
-					xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00"));
+					xmlWriter.WriteElementString("TRANS_AMOUNT", (transaction.PurchaseAmount + transaction.GratuityAmount).ToString("0.00", CultureInfo.InvariantCulture));
 
 					if(!string.IsNullOrWhiteSpace(transaction.CardToken)){
 						// Here the card token is sent as CTROUTD, whereas Authorize and Sale send
@@ -699,8 +700,8 @@ namespace LorviRio.Point
 		}
 
 		/// <summary>
-		/// A blank or missing value gives 0. Other text is parsed with the current culture, and
-		/// non-numeric text throws FormatException.
+		/// A blank or missing value gives 0. Other text is parsed with a '.' decimal separator,
+		/// whatever the machine's culture, and non-numeric text throws FormatException.
 		/// </summary>
 		private decimal FindInResponseDecimal(XDocument response, string resultKey)
 		{
@@ -709,7 +710,7 @@ namespace LorviRio.Point
 			if(string.IsNullOrWhiteSpace(FindInResponse(response, resultKey)))
 				decimalValue = default(decimal);
 			else
-				decimalValue = Convert.ToDecimal(FindInResponse(response, resultKey));
+				decimalValue = Convert.ToDecimal(FindInResponse(response, resultKey), CultureInfo.InvariantCulture);
 
 			return decimalValue;
 		}
@@ -895,7 +896,7 @@ namespace LorviRio.Point
 				xmlWriter.WriteEndDocument();
 			}
 
-			Send(request, 5016);
+			Send(request, 5016, LONG_TIMEOUT);
 		}
 
 		public void Status()
@@ -917,7 +918,7 @@ namespace LorviRio.Point
 				xmlWriter.WriteEndDocument();
 			}
 
-			Send(request, 5016);
+			Send(request, 5016, LONG_TIMEOUT);
 		}
 
 		public void Reboot()
@@ -939,7 +940,7 @@ namespace LorviRio.Point
 				xmlWriter.WriteEndDocument();
 			}
 
-			Send(request, 5016);
+			Send(request, 5016, LONG_TIMEOUT);
 		}
 		#endregion
 	}

@@ -156,6 +156,28 @@ namespace LorviRio.Tests
         }
 
         [Fact]
+        public void TipIsSentAndReadWithAPointWhateverTheCulture()
+        {
+            string config;
+            var c = Paired(out config);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                c.TransactionType = (int)PointTransactionTypes.Sale;
+                c.PurchaseAmount = 12.5M;
+                c.GratuityAmount = 2M;
+                c.ProcessTransaction();
+                Assert.True(c.Approved);
+                Assert.Equal(2M, c.CounterTip);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void CreditIsApproved()
         {
             string config;
