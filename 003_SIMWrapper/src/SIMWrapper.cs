@@ -132,8 +132,8 @@ namespace SIMWrapper
             {
                 // The relative file name resolves against the host process's current directory, so
                 // the log lands wherever the calling application runs from. Opening in append mode
-                // keeps earlier entries.
-                System.IO.StreamWriter objFile = new System.IO.StreamWriter(strLogFileName, true);
+                // keeps earlier entries. The writer is released even when a write fails.
+                using System.IO.StreamWriter objFile = new System.IO.StreamWriter(strLogFileName, true);
                 objFile.WriteLine("Date/Time   : " + System.DateTime.Now.ToString());
                 objFile.WriteLine("Source      : " + objException.Source.ToString().Trim());
                 objFile.WriteLine("Method      : " + objException.TargetSite.Name.ToString());
