@@ -328,9 +328,10 @@ namespace LorviRio.Clearent.Structures
         {
             try
             {
-                if (trackData.LastIndexOf('^') < 0)
+                var caret = trackData.LastIndexOf('^');
+                if (caret < 0)
                     return string.Empty;
-                var e = trackData.Substring(trackData.LastIndexOf('^') + 1, 4);
+                var e = trackData.Substring(caret + 1, 4);
                 return e.Substring(2, 2) + e.Substring(0, 2);
             }
             catch 
