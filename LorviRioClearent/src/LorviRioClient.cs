@@ -156,8 +156,8 @@ namespace LorviRio.Clearent
             logFile.ArchiveNumbering = ArchiveNumberingMode.Sequence;
             // Only Info and above are logged, so logger.Trace calls such as the one in CloseForm
             // write nothing under this configuration.
-            LoggingRule rule2 = new LoggingRule("*", LogLevel.Info, logFile);
-            config.LoggingRules.Add(rule2);
+            LoggingRule rule = new LoggingRule("*", LogLevel.Info, logFile);
+            config.LoggingRules.Add(rule);
             NLog.LogManager.Configuration = config;
         }
 
@@ -184,7 +184,7 @@ namespace LorviRio.Clearent
                 if (String.IsNullOrEmpty(CardToken))
                 {
                     ErrorCode = "999";
-                    ErrorMsg = String.Format("No card token submitted for transaction.");
+                    ErrorMsg = "No card token submitted for transaction.";
                     
                     logger.Info("** Failed before submission: TranNbr: {0}  Error: {1}", TranNbr, ErrorMsg);
                     
@@ -219,9 +219,9 @@ namespace LorviRio.Clearent
                 }
             }
 
-            Structures.Request bpr = new Structures.Request();
-            bpr.LoadValues(this);
-            requestBody = bpr.GetJson();
+            Structures.Request request = new Structures.Request();
+            request.LoadValues(this);
+            requestBody = request.GetJson();
             httpMethod = "POST";
 
             await RunTransactionAsync().ConfigureAwait(false);
@@ -245,7 +245,7 @@ namespace LorviRio.Clearent
                 if (String.IsNullOrEmpty(CardToken))
                 {
                     ErrorCode = "999";
-                    ErrorMsg = String.Format("No card token submitted for transaction.");
+                    ErrorMsg = "No card token submitted for transaction.";
 
                     logger.Info("** Failed before submission: TranNbr: {0}  Error: {1}", TranNbr, ErrorMsg);
 
@@ -273,9 +273,9 @@ namespace LorviRio.Clearent
                 }
             }
 
-            Structures.Request bpr = new Structures.Request();
-            bpr.LoadValues(this);
-            requestBody = bpr.GetJson();
+            Structures.Request request = new Structures.Request();
+            request.LoadValues(this);
+            requestBody = request.GetJson();
             httpMethod = "POST";
 
             await RunTransactionAsync().ConfigureAwait(false);
@@ -292,9 +292,9 @@ namespace LorviRio.Clearent
             requiresTransactionPayload = true;
             successfulTransactionResult = "000";
 
-            Structures.Request bpr = new Structures.Request();
-            bpr.LoadValues(this);
-            requestBody = bpr.GetJson();
+            Structures.Request request = new Structures.Request();
+            request.LoadValues(this);
+            requestBody = request.GetJson();
             httpMethod = "POST";
 
             await RunTransactionAsync().ConfigureAwait(false);
@@ -312,11 +312,11 @@ namespace LorviRio.Clearent
             // types.
             successfulTransactionResult = "036";
 
-            Structures.Request bpr = new Structures.Request();
-            bpr.LoadValues(this);
+            Structures.Request request = new Structures.Request();
+            request.LoadValues(this);
             // Cleared after LoadValues so the void body carries no amount.
-            bpr.Amount = null;
-            requestBody = bpr.GetJson();
+            request.Amount = null;
+            requestBody = request.GetJson();
             httpMethod = "POST";
 
             await RunTransactionAsync().ConfigureAwait(false);
@@ -340,7 +340,7 @@ namespace LorviRio.Clearent
                 if (String.IsNullOrEmpty(CardToken))
                 {
                     ErrorCode = "999";
-                    ErrorMsg = String.Format("No card token submitted for transaction.");
+                    ErrorMsg = "No card token submitted for transaction.";
 
                     logger.Info("** Failed before submission: TranNbr: {0}  Error: {1}", TranNbr, ErrorMsg);
 
@@ -371,9 +371,9 @@ namespace LorviRio.Clearent
             // before LoadValues reads the properties.
             Tokenize = false;
 
-            Structures.Request bpr = new Structures.Request();
-            bpr.LoadValues(this);
-            requestBody = bpr.GetJson();
+            Structures.Request request = new Structures.Request();
+            request.LoadValues(this);
+            requestBody = request.GetJson();
             httpMethod = "POST";
 
             await RunTransactionAsync().ConfigureAwait(false);
@@ -471,17 +471,17 @@ namespace LorviRio.Clearent
                 }
             }
 
-            Structures.Request bpr = new Structures.Request();
-            bpr.LoadValues(this);
+            Structures.Request request = new Structures.Request();
+            request.LoadValues(this);
             // The MSR path posts to "tokens", so the amount, type and invoice that LoadValues
             // filled are left out of that body.
             if (config.UseMSR)
             {
-                bpr.Amount = null;
-                bpr.Type = null;
-                bpr.Invoice = null;
+                request.Amount = null;
+                request.Type = null;
+                request.Invoice = null;
             }
-            requestBody = bpr.GetJson();
+            requestBody = request.GetJson();
             httpMethod = "POST";
 
             RunTransactionAsync().GetAwaiter().GetResult();
@@ -644,7 +644,7 @@ namespace LorviRio.Clearent
                 case MsrFormResult.Cancelled:
                     //Set message in structure for AM.
                     ErrorCode = "999";
-                    ErrorMsg = String.Format("Transaction cancelled by user.");
+                    ErrorMsg = "Transaction cancelled by user.";
 
                     logger.Info("** Transaction cancelled by user.", TranNbr, ErrorMsg);
 
@@ -926,15 +926,15 @@ namespace LorviRio.Clearent
             //Replacement for the alaska.prg file of the same name.
             //Writes out data to a file (appends all the time).
 
-            FileStream fs2 = new FileStream(cFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-            StreamWriter m_streamWriter2 = new StreamWriter(fs2);
+            FileStream fileStream = new FileStream(cFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+            StreamWriter streamWriter = new StreamWriter(fileStream);
             // Seeks to the end so text is always appended; OpenOrCreate creates the file when it
             // does not exist.
-            m_streamWriter2.BaseStream.Seek(0, SeekOrigin.End);
-            m_streamWriter2.Write(cExpression);
-            m_streamWriter2.Flush();
-            m_streamWriter2.Close();
-            fs2.Close();
+            streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+            streamWriter.Write(cExpression);
+            streamWriter.Flush();
+            streamWriter.Close();
+            fileStream.Close();
         }
     }
 }

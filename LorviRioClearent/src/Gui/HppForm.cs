@@ -174,9 +174,9 @@ namespace LorviRio.Clearent.Gui
             Result = string.Empty;
         }
 
-        public HppForm(LorviRioClient _lorviRioClient) : this()
+        public HppForm(LorviRioClient lorviRioClient) : this()
         {
-            this.lorviRioClient = _lorviRioClient;
+            this.lorviRioClient = lorviRioClient;
         }
 
         private async void HppForm_Load(object sender, EventArgs e)
