@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -379,10 +378,11 @@ namespace LorviRio.Point
                 this.Approved = false;
                 return this.ResultText;
             }
-            // This prompt only covers types 1, 2 and 4 when no card token is supplied.
+            // This prompt only covers sales, credits and authorizations when no card token is
+            // supplied.
             if (this.ManualEntryLevel == ManualEntryLevel.AlwaysPrompt)
             {
-                if (InList(TransactionType, 1, 2, 4) && String.IsNullOrWhiteSpace(CardToken))
+                if (InList(TransactionType, (int)PointTransactionTypes.Sale, (int)PointTransactionTypes.Credit, (int)PointTransactionTypes.Authorize) && String.IsNullOrWhiteSpace(CardToken))
                 { 
                         var promptForEntryMethod = new PromptForEntryMethod();
                         promptForEntryMethod.ShowDialog();

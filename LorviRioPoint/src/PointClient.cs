@@ -838,9 +838,8 @@ namespace LorviRio.Point
 			catch (IOException ioException)
 			{
 				logger.Error(ioException);
-				if (ioException.InnerException is SocketException)
+				if (ioException.InnerException is SocketException socket)
 				{
-					var socket = (SocketException)ioException.InnerException;
 					return GenerateError(string.Format("No response received from device. {0}", socket.SocketErrorCode));
 				}
 				else
