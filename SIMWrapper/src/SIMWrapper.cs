@@ -135,11 +135,11 @@ namespace SIMWrapper
                 // keeps earlier entries. The writer is released even when a write fails.
                 using System.IO.StreamWriter objFile = new System.IO.StreamWriter(strLogFileName, true);
                 objFile.WriteLine("Date/Time   : " + System.DateTime.Now.ToString());
-                objFile.WriteLine("Source      : " + objException.Source.ToString().Trim());
-                objFile.WriteLine("Method      : " + objException.TargetSite.Name.ToString());
-                objFile.WriteLine("Computer    : " + System.Net.Dns.GetHostName().ToString());
-                objFile.WriteLine("Error       : " + objException.Message.ToString().Trim());
-                objFile.WriteLine("Stack Trace : " + objException.StackTrace.ToString().Trim());
+                objFile.WriteLine("Source      : " + objException.Source.Trim());
+                objFile.WriteLine("Method      : " + objException.TargetSite.Name);
+                objFile.WriteLine("Computer    : " + System.Net.Dns.GetHostName());
+                objFile.WriteLine("Error       : " + objException.Message.Trim());
+                objFile.WriteLine("Stack Trace : " + objException.StackTrace.Trim());
                 objFile.WriteLine("------------------------------------------------------------------------------------------------");
                 objFile.Flush();
                 objFile.Close();
