@@ -205,7 +205,7 @@ namespace LorviRio.Point
         {
             // An empty configuration string, as on first setup, gives an empty config and so
             // "No device address defined".
-            Config = Newtonsoft.Json.JsonConvert.DeserializeObject<LorviRio.Point.PointConfig>(configString) ?? new LorviRio.Point.PointConfig();
+            Config = Newtonsoft.Json.JsonConvert.DeserializeObject<PointConfig>(configString) ?? new PointConfig();
             _client = new PointClient(this);
             // determine if a new pairing is required?
             var registerRequired = false;
